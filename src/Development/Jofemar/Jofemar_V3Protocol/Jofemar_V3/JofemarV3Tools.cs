@@ -287,7 +287,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 }
             });
             _asyncMessageProcessor = new Thread(dispatcher) { IsBackground = true };
-            _asyncMessageProcessor.SetApartmentState(ApartmentState.STA);
+            _asyncMessageProcessor.TrySetApartmentState(ApartmentState.STA);
             _asyncMessageProcessor.Start();
         }
 
@@ -873,7 +873,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 TotalTraysMapped = traysMapped,
                 TotalChannelsMapped = channelsMapped
             };
-            OnMapEvent(written ? HardwareInterfaces.MapStatus.Saved : HardwareInterfaces.MapStatus.SaveFailed, info);
+            OnMapEvent(written ? HardwareInterfaces.MapStatus.WriteMap : HardwareInterfaces.MapStatus.WriteMapError, info);
             OnMapEvent(HardwareInterfaces.MapStatus.End, info);
         }
 

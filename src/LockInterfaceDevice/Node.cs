@@ -1,0 +1,6 @@
+namespace GARVIDEX.HID.LockInterfaceDevice
+{
+  public class Node
+  {
+  }
+}
