@@ -45,6 +45,10 @@ namespace GARVIDEX.TSV.Tests
         Assert.Equal(new byte[] { 20, 20 }, vmc.ReadMap(Machine1, 15));
         Assert.Equal(new byte[] { 2, 1 }, vmc.ReadMap(Machine1, 21));
 
+        vmc.AutoMap(Machine1, 3);
+        Assert.Equal(new byte[] { 20, 20 }, vmc.ReadMap(Machine1, 31));
+        Assert.Equal(MapStatus.WriteMap, statuses[statuses.Count - 2]);
+
         statuses.Clear();
         vmc.AutoMap(Machine1);
         Assert.Equal(MapStatus.Begin, statuses.First());

@@ -22,7 +22,7 @@ namespace GARVIDEX.TSV.Tests
         string output = StandInMachine.RunTestVend(machine.Port, "1", "v", "15").Output;
         Assert.DoesNotContain("Exception Event", output);
         Assert.EndsWith("NO FAULTS.", output.Trim());
-        Assert.True(machine.WaitFor("$81 vend tray 1 channel 5: stock 1 left", "elevator working, no answer", "status: READY", "fault codes: 0"));
+        Assert.True(machine.WaitFor("$81 vend tray 1 channel 5: stock 1 left", "elevator working, no answer", "status: IN_PROCESS", "status: READY", "fault codes: 0"));
       }
     }
 
@@ -66,7 +66,7 @@ namespace GARVIDEX.TSV.Tests
       using (var machine = new StandInMachine())
       {
         Assert.Contains("Redeliver complete.", StandInMachine.RunTestVend(machine.Port, "1", "d").Output);
-        Assert.True(machine.WaitFor("$81 redeliver", "WAITING_FOR_PRODUCT_REMOVAL", "product taken", "fault codes: 0"));
+        Assert.True(machine.WaitFor("$81 redeliver", "status: IN_PROCESS", "WAITING_FOR_PRODUCT_REMOVAL", "product taken", "fault codes: 0"));
       }
     }
 

@@ -7,13 +7,16 @@ namespace GARVIDEX.TSV.JofemarMachine
   class Machine
   {
     const char Ready = '0';
+    const char InProcess = '1';
     const char WaitingForProductRemoval = 'O';
     const int PollsUntilTaken = 3;
     static readonly TimeSpan ElevatorTime = TimeSpan.FromSeconds(1);
+    static readonly TimeSpan InProcessTime = TimeSpan.FromSeconds(1);
 
     static readonly Dictionary<char, string> StatusNames = new Dictionary<char, string>
     {
       { Ready, "READY" },
+      { InProcess, "IN_PROCESS" },
       { '2', "INVALID_TRAY_REQUESTED" },
       { '4', "EMPTY_CHANNEL" },
       { '8', "NO_CHANNEL_DETECTED" },
@@ -64,7 +67,7 @@ namespace GARVIDEX.TSV.JofemarMachine
             Print("status: elevator working, no answer");
             return null;
           }
-          char status = _status;
+          char status = DateTime.Now < _busyUntil + InProcessTime ? InProcess : _status;
           Print("status: " + StatusNames[status]);
           if (status == WaitingForProductRemoval && --_pollsLeft == 0)
             Take();

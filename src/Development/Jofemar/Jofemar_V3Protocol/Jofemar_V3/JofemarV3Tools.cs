@@ -832,7 +832,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 {
                     if (tray.Value != coilTray)
                         continue;
-                    channels = detectedTrays[0];
+                    channels = detectedTrays.FirstOrDefault();
                 }
                 else if (coilTray > 0 && coilTray <= detectedTrays.Count)
                 {
@@ -1422,6 +1422,8 @@ namespace GARVIDEX.TSV.HardwareComponents
                         HandleRemove(status);
                         break;
                     case STATUS.IN_PROCESS:
+                        HandleNonVendingStatus(status);
+                        break;
                     case STATUS.FAULT_IN_KEYBOARD:
                     case STATUS.EEPROM_WRITING_ERROR:
                     case STATUS.TEMP_CONTROL_COMM_FAULT:
@@ -1431,7 +1433,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     case STATUS.CHANNEL_POWER_CONSUMPTION_DETECTOR_FAULTY:
                     case STATUS.PRODUCT_EXPIRED_DUE_TO_TEMPERATURE:
                         OnVmsEvent(deviceAddress, status, "Non-vending issue");
-                        HandleReady(status);
+                        HandleNonVendingStatus(status);
                         break;
                     case STATUS.INVALID_TRAY_REQUESTED:
                     case STATUS.INVALID_CHANNEL_REQUESTED:
