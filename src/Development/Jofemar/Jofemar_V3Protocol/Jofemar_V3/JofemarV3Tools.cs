@@ -250,7 +250,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     DataBits = 8,
                     StopBits = StopBits.One,
                     Parity = Parity.None,
-                    Encoding = Encoding.GetEncoding(28591)
+                    Encoding = Encoding.Latin1
                 };
                 _controlPort.DataReceived += ControlPort_DataReceived;
                 if (!_controlPort.IsOpen)
@@ -1044,7 +1044,7 @@ namespace GARVIDEX.TSV.HardwareComponents
         public int VendXy(byte deviceAddress, byte tray, byte channel, bool multiDispense)
         {
             char[] message = { STX, '0', '0', '\0', multiDispense ? (char)REQUEST.MULTIPLE_DISPENSE : (char)REQUEST.VEND, '\0', '\0', '\0', '\0', ETX };
-            byte[] bytes = Encoding.GetEncoding(28591).GetBytes(message);
+            byte[] bytes = Encoding.Latin1.GetBytes(message);
             bytes[(int)RequestIndex.Addr] = deviceAddress;
             bytes[(int)RequestIndex.Param1] = Convert.ToByte(0x8A + tray);
             bytes[(int)RequestIndex.Param2] = Convert.ToByte(0x80 + channel);
@@ -1057,7 +1057,7 @@ namespace GARVIDEX.TSV.HardwareComponents
         {
             char[] message = { STX, '0', '0', (char)deviceAddress, (char)REQUEST.MULTIPLE_DISPENSE, '\u0080', '\u0080', '\0', '\0', ETX };
             Log.Info("Sending Multiple-Dispense-End message");
-            SendMessage(Encoding.GetEncoding(28591).GetBytes(message), RESPONSE_TYPE.ACK_NAK_ONLY, DefaultRequestTimeout);
+            SendMessage(Encoding.Latin1.GetBytes(message), RESPONSE_TYPE.ACK_NAK_ONLY, DefaultRequestTimeout);
             return -999;
         }
 
