@@ -573,7 +573,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             message[(int)RequestIndex.Addr] = deviceAddress;
             Log.Info("Sending ReadTemp message");
             SendMessage(message, RESPONSE_TYPE.PACKET, DefaultRequestTimeout);
-            if (_responseLength < 4 || _response[2] != (byte)REQUEST.CHECK || _response[3] != (byte)'t')
+            if (_responseLength < 4 || _response[(int)ResponseIndex.Type] != (byte)REQUEST.CHECK || _response[(int)ResponseIndex.Param1] != (byte)'t')
             {
                 string error = "Unexpected response to Check Temp" + BitConverter.ToString(_response, 0, _responseLength);
                 throw new ProtocolViolationException(error);
@@ -587,7 +587,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             message[(int)RequestIndex.Addr] = deviceAddress;
             Log.Info("Sending Check Program Version");
             SendMessage(message, RESPONSE_TYPE.PACKET, DefaultRequestTimeout);
-            if (_responseLength < 4 || _response[2] != (byte)REQUEST.CHECK || _response[3] != (byte)'P')
+            if (_responseLength < 4 || _response[(int)ResponseIndex.Type] != (byte)REQUEST.CHECK || _response[(int)ResponseIndex.Param1] != (byte)'P')
             {
                 string error = "Unexpected response to Check Program Version" + BitConverter.ToString(_response, 0, _responseLength);
                 throw new ProtocolViolationException(error);
@@ -602,13 +602,13 @@ namespace GARVIDEX.TSV.HardwareComponents
             message[(int)RequestIndex.Param2] = channel;
             Log.InfoFormat("Sending detect channel device = ${0:X2} channel = {1}", deviceAddress, channel);
             SendMessage(message, RESPONSE_TYPE.PACKET, DefaultRequestTimeout);
-            if (_responseLength < 4 || _response[2] != (byte)REQUEST.CHECK || _response[3] != (byte)'C')
+            if (_responseLength < 4 || _response[(int)ResponseIndex.Type] != (byte)REQUEST.CHECK || _response[(int)ResponseIndex.Param1] != (byte)'C')
             {
                 string error = "Unexpected response to Check Channel Presence" + BitConverter.ToString(_response, 0, _responseLength);
                 throw new ProtocolViolationException(error);
             }
 
-            byte channelStatus = _response[4];
+            byte channelStatus = _response[(int)ResponseIndex.Param2];
             switch (channelStatus)
             {
                 case (byte)'D':
@@ -628,7 +628,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             message[(int)RequestIndex.Addr] = deviceAddress;
             Log.InfoFormat("Sending Check: ReadFaultCodes device=${0:X2}", deviceAddress);
             SendMessage(message, RESPONSE_TYPE.PACKET, DefaultRequestTimeout);
-            if (_responseLength < 4 || _response[2] != (byte)REQUEST.CHECK || _response[3] != (byte)'S')
+            if (_responseLength < 4 || _response[(int)ResponseIndex.Type] != (byte)REQUEST.CHECK || _response[(int)ResponseIndex.Param1] != (byte)'S')
             {
                 string error = "Unexpected response to Check fault codes" + BitConverter.ToString(_response, 0, _responseLength);
                 throw new ProtocolViolationException(error);
@@ -1237,13 +1237,13 @@ namespace GARVIDEX.TSV.HardwareComponents
         {
             try
             {
-                switch ((char)_messageBuffer[2])
+                switch ((char)_messageBuffer[(int)ResponseIndex.Type])
                 {
                     case 'P':
                     {
                         string doorState;
                         JofemarAsyncEvent asyncEvent;
-                        switch ((char)_messageBuffer[3])
+                        switch ((char)_messageBuffer[(int)ResponseIndex.Param1])
                         {
                             case 'O':
                                 doorState = "Open";
@@ -1263,7 +1263,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                     }
                     case 'T':
                     {
-                        byte key = _messageBuffer[3];
+                        byte key = _messageBuffer[(int)ResponseIndex.Param1];
                         OnReceived(new JofemarMessageReceivedArgs(JofemarAsyncEvent.Keypress, key, string.Format("[{0}] Key Hit", key)));
                         break;
                     }
