@@ -435,8 +435,7 @@ namespace GARVIDEX.TSV.HardwareComponents
 
         byte[] StrToByteArray(string str)
         {
-            var encoding = new ASCIIEncoding();
-            return encoding.GetBytes(str);
+            return Encoding.ASCII.GetBytes(str);
         }
 
         public byte RequestStatus(byte deviceAddress, int msecTimeout)
@@ -769,7 +768,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             Log.Debug("Coils in map:(" + length + ")");
             for (int coil = 1; coil < length; coil++)
             {
-                string trayId = Convert.ToString(Math.Floor(Convert.ToDecimal(coil / 10)));
+                string trayId = (coil / 10).ToString();
                 byte jofemarTray = map[coil][0];
                 if (!ValidJofemarTray(jofemarTray) || trays.Contains(trayId))
                     continue;
@@ -1258,7 +1257,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                                 asyncEvent = JofemarAsyncEvent.DoorError;
                                 break;
                         }
-                        OnReceived(new JofemarMessageReceivedArgs(asyncEvent, string.Format("Door State[" + doorState + "]")));
+                        OnReceived(new JofemarMessageReceivedArgs(asyncEvent, "Door State[" + doorState + "]"));
                         break;
                     }
                     case 'T':
