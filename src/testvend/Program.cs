@@ -42,7 +42,7 @@ namespace TestVend
         return;
       }
 
-      byte deviceAddress = (byte)(1 + (byte)(deviceId - 1) + 128);
+      byte deviceAddress = (byte)(0x80 + deviceId);
       vmc.OpenConnection(deviceAddress, null);
 
       ShowFaults(vmc, deviceAddress);
