@@ -104,7 +104,7 @@ namespace GARVIDEX.TSV.HardwareComponents
                 _eventQueue.Enqueue(e);
             }
 
-            _autoEvent.Set();
+            _eventQueued.Set();
         }
 
         enum REQUEST : byte
@@ -227,7 +227,7 @@ namespace GARVIDEX.TSV.HardwareComponents
         readonly AutoResetEvent _waitResponse = new AutoResetEvent(false);
         readonly byte[] _response = new byte[128];
         readonly Queue<JofemarMessageReceivedArgs> _eventQueue = new Queue<JofemarMessageReceivedArgs>();
-        readonly AutoResetEvent _autoEvent = new AutoResetEvent(false);
+        readonly AutoResetEvent _eventQueued = new AutoResetEvent(false);
         readonly object _protectVmsEvent = new object();
 
         VmsEventDelegate _vmsErrorEvents;
@@ -275,7 +275,7 @@ namespace GARVIDEX.TSV.HardwareComponents
             {
                 while (true)
                 {
-                    _autoEvent.WaitOne();
+                    _eventQueued.WaitOne();
                     lock (_eventQueue)
                     {
                         while (_eventQueue.Any())
