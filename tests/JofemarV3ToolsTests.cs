@@ -14,7 +14,7 @@ namespace GARVIDEX.TSV.Tests
     const byte Machine1 = 0x81;
     const byte Machine2 = 0x82;
 
-    static void WithMachine(byte deviceAddress, Action<StandInMachine, JofemarV3Tools> job, IOven oven = null)
+    static void WithMachine(byte deviceAddress, Action<StandInMachine, JofemarV3Tools> test, IOven oven = null)
     {
       using (var machine = new StandInMachine())
       {
@@ -22,7 +22,7 @@ namespace GARVIDEX.TSV.Tests
         try
         {
           vmc.OpenConnection(deviceAddress);
-          job(machine, vmc);
+          test(machine, vmc);
         }
         finally
         {
